@@ -130,12 +130,14 @@ public class SetupFormTests : IDisposable
     [InlineData("500", "(error 500)")]
     [InlineData("nobody", "Check your internet connection")]
     [InlineData("page", "didn't give the installer file")]
+    [InlineData("small", "didn't give the installer file")]
     [InlineData("zip", "didn't contain")]
     public void ReportsAFailedDownload(string answer, string reason)
     {
         var f = Run("setup.exe", answer == "nobody" ? null : (Func<HttpListenerContext, byte[]>)(c =>
         {
-            if (answer == "page") return Encoding.ASCII.GetBytes("<html>Sign in to download</html>");
+            if (answer == "page") return Encoding.ASCII.GetBytes("<html>Sign in to download</html>".PadRight(6 << 20));
+            if (answer == "small") return Exe(1000);
             if (answer == "zip") return Zip(new Dictionary<string, byte[]> { ["readme.txt"] = new byte[100] });
             c.Response.StatusCode = int.Parse(answer);
             return null;
