@@ -17,7 +17,7 @@ public class SetupFormTests : IDisposable
     static readonly string Temp = Path.GetTempPath();
     readonly HttpListener host = new HttpListener();
     readonly List<string> seen = new List<string>();
-    readonly string link, result = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+    readonly string link, result = Path.Combine(Temp, Guid.NewGuid().ToString("N"));
 
     public SetupFormTests()
     {
