@@ -194,11 +194,13 @@ class SetupForm : Form
         catch (Exception ex)
         {
             TryDelete(file);
+            TryDelete(file + ".exe");
             string msg = ex is WebException ? "Couldn't download " + Cfg.App + ". Check your internet connection and try again." : ex.Message;
             var we = ex as WebException;
             if (we != null && we.Response is HttpWebResponse)
             {
                 int code = (int)((HttpWebResponse)we.Response).StatusCode;
+                we.Response.Close();
                 if (code == 429 || code == 460)
                     msg = "Too many people are downloading right now. Try again in a little while.";
                 else if (code == 404)
