@@ -97,10 +97,10 @@ class SetupForm : Form
 
     void Download()
     {
-        string file = Path.Combine(Path.GetTempPath(), "Clutch Macro".Replace(" ", "") + "-Setup-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
+        string file = Path.Combine(Path.GetTempPath(), Cfg.App.Replace(" ", "") + "-Setup-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
         try
         {
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             var req = (HttpWebRequest)WebRequest.Create(DirectLink(Environment.GetEnvironmentVariable("CLUTCH_TINY_TEST_URL") ?? Cfg.Url));
             req.UserAgent = "SoltaVanSetup/1.0";
