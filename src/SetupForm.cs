@@ -79,8 +79,7 @@ class SetupForm : Form
         subheading.Text = "Please wait while the latest version of " + Cfg.App + " is downloaded.";
         status.Text = "Connecting...";
         bar.Style = ProgressBarStyle.Marquee;
-        var t = new Thread(Download) { IsBackground = true };
-        t.Start();
+        new Thread(Download) { IsBackground = true }.Start();
     }
 
     static string DirectLink(string url)
@@ -108,7 +107,7 @@ class SetupForm : Form
             req.MaximumAutomaticRedirections = 10;
             req.Timeout = 30000;
             req.ReadWriteTimeout = 60000;
-            using (var response = (HttpWebResponse)req.GetResponse())
+            using (var response = req.GetResponse())
             using (var src = response.GetResponseStream())
             using (var dst = File.Create(file))
             {
@@ -131,11 +130,11 @@ class SetupForm : Form
                         double mb = read / 1048576.0;
                         double spd = mb / Math.Max(0.1, sw.Elapsed.TotalSeconds);
                         string line = total > 0 ? string.Format("Downloading: {0:0} MB of {1:0} MB  ({2:0.0} MB/s)", mb, total / 1048576.0, spd) : string.Format("Downloading: {0:0} MB  ({1:0.0} MB/s)", mb, spd);
-                        long r = read, tot = total;
+                        long r = read;
                         UI(delegate
                         {
                             status.Text = line;
-                            if (tot > 0) bar.Value = (int)Math.Min(1000, r * 1000 / tot);
+                            if (total > 0) bar.Value = (int)Math.Min(1000, r * 1000 / total);
                         });
                     }
                 }
