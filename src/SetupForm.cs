@@ -50,8 +50,8 @@ class SetupForm : Form
         bar = new ProgressBar { Location = new Point(24, 136), Size = new Size(450, 18), Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 30 };
         var note = new Label { Text = "When the download finishes, " + Cfg.App + " Setup opens so you can choose where to install it.", Location = new Point(24, 170), Size = new Size(450, 36), ForeColor = SystemColors.GrayText };
 
-        var fline = new Label { BorderStyle = BorderStyle.Fixed3D, Location = new Point(84, 311), Size = new Size(405, 2) };
-        var fname = new Label { Text = Cfg.App + " Setup", ForeColor = SystemColors.GrayText, AutoSize = true, Location = new Point(8, 304) };
+        var footerLine = new Label { BorderStyle = BorderStyle.Fixed3D, Location = new Point(84, 311), Size = new Size(405, 2) };
+        var footer = new Label { Text = Cfg.App + " Setup", ForeColor = SystemColors.GrayText, AutoSize = true, Location = new Point(8, 304) };
         action = new Button { Text = "Cancel", Size = new Size(75, 23), Location = new Point(410, 326), UseVisualStyleBackColor = true };
         action.Click += delegate
         {
@@ -59,8 +59,8 @@ class SetupForm : Form
         };
         CancelButton = action;
 
-        Controls.AddRange(new Control[] { top, line, status, bar, note, fname, fline, action });
-        fname.BringToFront();
+        Controls.AddRange(new Control[] { top, line, status, bar, note, footer, footerLine, action });
+        footer.BringToFront();
         Shown += delegate { StartDownload(); };
         FormClosing += delegate { cancel = true; };
     }
